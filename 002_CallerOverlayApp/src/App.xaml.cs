@@ -137,14 +137,14 @@ public partial class App : System.Windows.Application
     {
         switch (callEvent.Type)
         {
-            case Core.Models.CallEventType.Incoming:
+            case Core.Models.CallEventType.Ring:
                 // Only incoming calls start the external app; connected and ended calls just
                 // update the popup.
                 ShowOverlay(callEvent.DisplayNumber, callEvent.StatusText, autoHide: true);
                 LaunchExternalAppIfConfigured(callEvent.DisplayNumber);
                 break;
 
-            case Core.Models.CallEventType.Connected:
+            case Core.Models.CallEventType.Connect:
                 if (_settings.HideOnConnect)
                 {
                     _overlay.HideOverlay();
@@ -155,7 +155,7 @@ public partial class App : System.Windows.Application
                 }
                 break;
 
-            case Core.Models.CallEventType.Disconnected:
+            case Core.Models.CallEventType.Disconnect:
                 ShowOverlay(callEvent.DisplayNumber, callEvent.StatusText, autoHide: true);
                 break;
         }

@@ -43,7 +43,7 @@ public static class ConnectionTester
         }
     }
 
-    private static bool IsNcid(string provider) =>
+    internal static bool IsNcid(string provider) =>
         provider.Equals("Ncid", StringComparison.OrdinalIgnoreCase)
         || provider.Equals("EasyBox", StringComparison.OrdinalIgnoreCase)
         || provider.Equals("Vodafone", StringComparison.OrdinalIgnoreCase)
