@@ -71,7 +71,17 @@ public partial class App : System.Windows.Application
     private async Task TestConnectionAsync()
     {
         _tray.UpdateStatus("Testing connection…");
-        var result = await ConnectionTester.TestAsync(_settings);
+        (bool, string) result;
+        try
+        {
+            result = await ConnectionTester.TestAsync(_settings);
+        }
+        catch (InvalidOperationException ex)
+        {
+            // A hand-edited settings file can hold values that Validate rejects.
+            result = (false, ex.Message);
+        }
+
         ConnectionLog.Write(result.Item1 ? $"Test OK: {result.Item2}" : $"Test FAILED: {result.Item2}");
         _tray.UpdateStatus(result.Item1 ? $"OK · {result.Item2}" : $"Error · {result.Item2}");
         _tray.ShowBalloon(result.Item1 ? "Connection OK" : "Connection failed", result.Item2,
@@ -311,14 +321,15 @@ public partial class App : System.Windows.Application
         Shutdown();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // When ExitApp already ran, its cleanup is not repeated; the single-instance release below
-        // still runs on every path.
+        // still runs on every path. The source is stopped on the thread pool and waited for, as
+        // the process ends after this method and the blocked UI thread can run no continuation.
         if (!_isExiting)
         {
             _hideCts?.Cancel();
-            await StopSourceAsync();
+            Task.Run(StopSourceAsync).GetAwaiter().GetResult();
             _tray?.Dispose();
         }
 
