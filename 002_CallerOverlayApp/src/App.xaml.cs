@@ -324,11 +324,12 @@ public partial class App : System.Windows.Application
     protected override void OnExit(ExitEventArgs e)
     {
         // When ExitApp already ran, its cleanup is not repeated; the single-instance release below
-        // still runs on every path. The source is stopped on the thread pool and waited for, as
-        // the process ends after this method and the blocked UI thread can run no continuation.
+        // still runs on every path.
         if (!_isExiting)
         {
             _hideCts?.Cancel();
+            // Waited for on the thread pool: the process ends after this method, and the blocked UI
+            // thread can run no continuation.
             Task.Run(StopSourceAsync).GetAwaiter().GetResult();
             _tray?.Dispose();
         }
