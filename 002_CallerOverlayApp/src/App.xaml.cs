@@ -11,7 +11,7 @@ namespace CallerOverlay.App;
 public partial class App : System.Windows.Application
 {
     private SettingsStore _settingsStore = null!;
-    private Core.Configuration.AppSettings _settings = null!;
+    private AppSettings _settings = null!;
     private TrayIconService _tray = null!;
     private OverlayWindow _overlay = null!;
     private ICallEventSource? _source;
@@ -19,14 +19,13 @@ public partial class App : System.Windows.Application
     private bool _isExiting;
     private string? _lastConnectionError;
 
-    protected override async void OnStartup(System.Windows.StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
 
-        string? installError;
         // A successful self-install relaunches from the new location, so this process ends at
         // once, before the single-instance lock is taken.
-        if (SelfInstallService.TryInstallAndRelaunch(e.Args ?? Array.Empty<string>(), out installError))
+        if (SelfInstallService.TryInstallAndRelaunch(e.Args ?? Array.Empty<string>(), out var installError))
         {
             Shutdown();
             return;
@@ -49,7 +48,7 @@ public partial class App : System.Windows.Application
                 "Caller Overlay", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
-        _settingsStore = new SettingsStore(null);
+        _settingsStore = new SettingsStore();
         _settings = _settingsStore.Load();
 
         _overlay = new OverlayWindow();
@@ -71,7 +70,7 @@ public partial class App : System.Windows.Application
     private async Task TestConnectionAsync()
     {
         _tray.UpdateStatus("Testing connection…");
-        (bool, string) result;
+        (bool Ok, string Message) result;
         try
         {
             result = await ConnectionTester.TestAsync(_settings);
@@ -82,10 +81,10 @@ public partial class App : System.Windows.Application
             result = (false, ex.Message);
         }
 
-        ConnectionLog.Write(result.Item1 ? $"Test OK: {result.Item2}" : $"Test FAILED: {result.Item2}");
-        _tray.UpdateStatus(result.Item1 ? $"OK · {result.Item2}" : $"Error · {result.Item2}");
-        _tray.ShowBalloon(result.Item1 ? "Connection OK" : "Connection failed", result.Item2,
-            result.Item1 ? System.Windows.Forms.ToolTipIcon.Info : System.Windows.Forms.ToolTipIcon.Error);
+        ConnectionLog.Write(result.Ok ? $"Test OK: {result.Message}" : $"Test FAILED: {result.Message}");
+        _tray.UpdateStatus(result.Ok ? $"OK · {result.Message}" : $"Error · {result.Message}");
+        _tray.ShowBalloon(result.Ok ? "Connection OK" : "Connection failed", result.Message,
+            result.Ok ? System.Windows.Forms.ToolTipIcon.Info : System.Windows.Forms.ToolTipIcon.Error);
     }
 
     private async Task StartSourceAsync()
