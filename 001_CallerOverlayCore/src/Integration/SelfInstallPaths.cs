@@ -54,7 +54,7 @@ public static class SelfInstallPaths
             return trimmed.Replace('/', '\\').TrimEnd('\\');
         }
 
-        return string.Equals(Normalize(left!), Normalize(right!), StringComparison.OrdinalIgnoreCase);
+        return string.Equals(Normalize(left), Normalize(right), StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
